@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.IO;
-using CommonUtil;
 
 namespace NoahWebIntegration
 {

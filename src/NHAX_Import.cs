@@ -7,14 +7,11 @@ using System.Xml;
 using System.IO;
 using log4net;
 using System.ServiceProcess;
-using NoahBSIntegServer.NoahIntegration;
 using System.Text;
 using System.ServiceModel;
 using NOAHBSIntegServerDBCore;
-using CommonUtil;
 using NoahSystemCS_SharedLib;
 
-using NoahWebIntegration.ImportExport;
 
 
 namespace NoahWebIntegration
@@ -1181,10 +1178,9 @@ namespace NoahWebIntegration
             if (patientNode != null)
             {
                 NoahSystemCS_SharedLib.Noah4Patient iPatient = null;
-                iPatient = new NoahSystemCS_SharedLib.Noah4Patient();
+                iPatient = p = new Noah4PatientDirectory();
                 GetNoah4Patient(patientNode, ref iPatient);
 
-                p = new Noah4PatientDirectory();
 
                 int patid = m_DatabaseCallback.GetPatientIdByBackEndSystemPatientId(iPatient.BackEndSystemPatientId);
                 if (patid == -2)
@@ -1192,7 +1188,7 @@ namespace NoahWebIntegration
                     log4net.l.log.ErrorFormat("NHAX_Import.GetPatientDirectory: The import was skipped - More then one patient has the same Bespid in the Noah Db");
                     p.ImportOption = NativeImportOptions.Skip;
                 }
-                if (patid > 0)
+                else if (patid > 0)
                 {   
                    p.ImportOption = NativeImportOptions.Merge;
                    p.forcedid = patid;

@@ -1,9 +1,10 @@
 using NoahSystemCS_SharedLib;
-using CommonUtil;
-using CoreUtil;
 
 namespace NoahWebIntegration
 {
+    /// <summary>
+    /// Have the extended fields offset, ImportOption, forcedid, which was not in original Noah4Patient class
+    /// </summary>
     public class Noah4PatientDirectory : Noah4Patient
     {
         public long offset { get; set; }

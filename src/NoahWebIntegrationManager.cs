@@ -13,7 +13,6 @@ using log4net.Config;
 using log4net.Util;
 using System.Security.Principal;
 using System.Xml;
-using CommonUtil;
 using System.Diagnostics;
 using NoahDataObjects;
 using NoahSystemCS_SharedLib;
@@ -917,6 +916,8 @@ namespace NoahWebIntegration
                     if (log.IsDebugEnabled) {
                         log.DebugFormat("NoahWebIntegrationManager.GetConfigurationSettingsForWSI: No WebconfigurationSettings found");
                     }
+                    _ConfigurationSettings = WebIntegrationSettings.WebConfigSettings = new NOAHBSIntegServerDBCore.ConfigurationSettings();
+                    InitialConfig4Transmit();
                 }
                   preference = NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetPreference((int)NOAHBSIntegServerDBCore.ConfigurationType.ImportConfigurationSettings);
                   if (preference != null)
@@ -1343,7 +1344,7 @@ namespace NoahWebIntegration
                 int minorPart;
                 int  buildPart;
                 int revisionPart;
-                PRIVEVEX.Noah.CommonUtil.Util.GetNoahVersion(out majorPart, out minorPart, out buildPart, out revisionPart, out debugStr);
+                HIMSA.Noah.CommonUtil.Util.GetNoahVersion(out majorPart, out minorPart, out buildPart, out revisionPart, out debugStr);
                 
                 _noahVersionMajor = majorPart;
                 _noahVersionMinor = minorPart;
@@ -1418,10 +1419,10 @@ namespace NoahWebIntegration
                     }
                     else
                     {
-                        NHAX_Import import = new NHAX_Import(GetByteArray(data), m_DatabaseCallback, true);
+                        NHAX_Import import = new NHAX_Import(GetByteArray(aPatMes.Split(',').ToList()), m_DatabaseCallback, true);
                         noah4WSIPatientActions = new Noah4WSIPatientActions();
                         noah4WSIPatientActions.Noah4Patient = import.GetImportPatientForResolve();
-                        noah4WSIPatientActions.FullPatientImport = GetByteArray(data);
+                        noah4WSIPatientActions.FullPatientImport = GetByteArray(aPatMes.Split(',').ToList());
 
                     }
                     index++;
@@ -2733,7 +2734,7 @@ namespace NoahWebIntegration
                                     string pname, pglast;
                                     string pmid;
                                     string ppno;
-                                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, patient.Key, actions, NoahSiteID, "", businesssystemuserid, null, out pname, out pglast, out pmid, out ppno, WSIExportConformanceLevel:BesQueryWSIConformanceLevel);
+                                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, patient.Key, actions, NoahSiteID, "", businesssystemuserid, null, out pname, out pglast, out pmid, out ppno, useWSIConformanceLevel:BesQueryWSIConformanceLevel);
                                     while (transmitter.GetQueueLoad() > 10)
                                     {
                                         if (_log.IsDebugEnabled)

@@ -83,7 +83,7 @@ namespace NoahWebIntegration
         /// </summary>
         internal static readonly Dictionary<String, SortedDictionary<int, String>> schemadefs = new Dictionary<string, SortedDictionary<int, string>>()
         {
-            {"http://www.himsa.com/XMLWrapper/XMLWrapper" , new SortedDictionary<int, string>()
+            {"http://www.privevex.com/XMLWrapper/XMLWrapper" , new SortedDictionary<int, string>()
                 {
                     { 1, @"WSI\NoahDataExchangeV1-1.xsd"},
                     { 2, @"WSI\NoahDataExchangeV2-1.xsd"},
@@ -92,7 +92,7 @@ namespace NoahWebIntegration
                     { 5, @"WSI\NoahDataExchangeV5-1.xsd"}
                 }
             },
-            { "http://www.himsa.com/PatientExport/PatientExport" , new SortedDictionary<int, string>()
+            { "http://www.privevex.com/PatientExport/PatientExport" , new SortedDictionary<int, string>()
                 {
                     { 1, @"WSI\PatientExportV1-1.xsd"},
                     { 2, @"WSI\PatientExportV2-1.xsd"},

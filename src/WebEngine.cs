@@ -95,7 +95,7 @@ namespace NoahWebIntegration {
                     var maxentry = entry.Value.LastOrDefault(pair => pair.Key <= WSIConformanceLevel);
                     // if 0 it 's gotta be a bug because it's not found in the dictionary
                     if (maxentry.Key != 0) {
-                        string filepath = Path.Combine(Util.GetSchemaFolderBase(), maxentry.Value);
+                        string filepath = Path.Combine(GetSchemaFolderBase(), maxentry.Value);
                         if (File.Exists(filepath)) {
                             doc.Schemas.Add(entry.Key, filepath);
                         } else {
