@@ -124,7 +124,7 @@ namespace NOAHBSIntegServerDBCore
         public bool EnableManuelExport = true;
         public string DefaultBusinessSystemUserID = string.Empty;
         public int[] DataTypes = Utility.DatatypeCode2AllInfo.Keys.ToArray();
-        [XmlIgnore] public TimeSpan AutotransmitActionsAfter = TimeSpan.FromMinutes(1);
+        [XmlIgnore] public TimeSpan AutotransmitActionsAfter = TimeSpan.FromSeconds(30);
 
         [XmlElement("AutotransmitActionsAfter")]
         public string AutotransmitActionsAfterText { get { return XmlConvert.ToString(AutotransmitActionsAfter); } set { AutotransmitActionsAfter = XmlConvert.ToTimeSpan(value); } }

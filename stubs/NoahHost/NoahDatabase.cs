@@ -143,6 +143,8 @@ namespace NoahHost
                     _patients[_patients.IndexOf(stored)] = updated;
                     return updated.ID;
                 }
+                if (patient.ID != 0)
+                    return -1; // no such patient to update
 
                 if (!_autoNumbering &&
                     (string.IsNullOrWhiteSpace(patient.PatientNo) ||
@@ -272,13 +274,15 @@ namespace NoahHost
                 return _sessions.Where(s => s.PatientID == PatientID).Select(Copy).ToArray();
         }
 
-        /// <summary>The patient's session of the same day as session.CreateDate, else the session stored as new.</summary>
+        /// <summary>The patient's session of the same day as session.CreateDate, else the session stored as new; null for an unknown patient.</summary>
         public Noah4Session GetPutNoah4Session(Noah4Session session)
         {
             if (session == null)
                 throw new ArgumentNullException(nameof(session));
             lock (_lock)
             {
+                if (FindPatient(session.PatientID) == null)
+                    return null; // no such patient
                 var existing = _sessions.FirstOrDefault(s => s.PatientID == session.PatientID &&
                                                              s.CreateDate.Date == session.CreateDate.Date);
                 if (existing != null)

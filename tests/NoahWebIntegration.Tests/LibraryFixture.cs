@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using BusinessSystem;
 using Mono.Data.Sqlite;
 using NoahHost;
+using NoahSystemCS_SharedLib;
 using NoahWebIntegration;
 using NOAHBSIntegServerDBCore;
 using Xunit;
@@ -49,14 +51,23 @@ namespace NoahWebIntegration.Tests
             typeof(NoahWebIntegrationManager).GetProperty("IsValidLicense").SetValue(Manager, valid);
         }
 
+        // Mono's ServiceHost leaves a transaction scope on the thread that opens or closes it, so
+        // the business system is started and stopped on threads of their own.
         public void StartBusinessSystem()
         {
-            _businessSystemHost = BusinessSystemService.Start(BusinessSystem, BusinessSystemService.DefaultAddress);
+            OnOwnThread(() => _businessSystemHost = BusinessSystemService.Start(BusinessSystem, BusinessSystemService.DefaultAddress));
         }
 
         public void StopBusinessSystem()
         {
-            _businessSystemHost.Close();
+            OnOwnThread(() => _businessSystemHost.Close());
+        }
+
+        private static void OnOwnThread(ThreadStart work)
+        {
+            var thread = new Thread(work);
+            thread.Start();
+            thread.Join();
         }
 
         public INoahBusinessIntegrationWebInterface Web()
@@ -98,6 +109,36 @@ namespace NoahWebIntegration.Tests
         {
             lock (BusinessSystem.Received)
                 return new List<string[]>(BusinessSystem.Received);
+        }
+
+        /// <summary>
+        /// A host patient with one session and one audiogram action per description; returns the action ids.
+        /// </summary>
+        public int[] AddPatient(string bespid, out int patientId, params string[] descriptions)
+        {
+            patientId = Db.PutNoah4Patient(new Noah4Patient { FirstName = "Pat", LastName = bespid, BackEndSystemPatientId = bespid, UserID = 1 });
+            Noah4Session session = Db.GetPutNoah4Session(new Noah4Session { PatientID = patientId, CreateDate = new DateTime(2026, 12, 1) });
+            return descriptions.Select(d => Db.PutNoah4Action(new Noah4Action
+            {
+                SessionID = session.ID,
+                UserID = 1,
+                UserInitials = "ABC",
+                DataTypeCode = 1,
+                DataFmtStd = 500,
+                Description = d,
+                CreateDate = new DateTime(2026, 12, 1, 10, 0, 0),
+                LastModifiedDate = new DateTime(2026, 12, 1, 10, 0, 0),
+                ActionGroup = new DateTime(2026, 12, 1, 10, 0, 0),
+                PublicBlob = System.Text.Encoding.UTF8.GetBytes(Documents.AudiogramData)
+            }).ID).ToArray();
+        }
+
+        /// <summary>
+        /// The data of the messages that the business system received and that contain the text.
+        /// </summary>
+        public List<string> ReceivedWith(string text)
+        {
+            return Received().Select(r => r[4]).Where(d => d.Contains(text)).ToList();
         }
 
         public static bool WaitFor(Func<bool> condition, int seconds = 20)
