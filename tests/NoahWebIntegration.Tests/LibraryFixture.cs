@@ -37,7 +37,6 @@ namespace NoahWebIntegration.Tests
         public LibraryFixture()
         {
             Directory.CreateDirectory(Folder);
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(LibraryFixture).Assembly.Location));
             NoahBSIntegServerDblayer.DatabaseFile = Path.Combine(Folder, "store.db3");
             WSILicenseManager.lfPath = Folder;
             Manager = new NoahWebIntegrationManager(Db);

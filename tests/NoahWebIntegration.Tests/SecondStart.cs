@@ -32,7 +32,6 @@ namespace NoahWebIntegration.Tests
 
         private static void Prepare(string folder, ConfigurationSettings settings)
         {
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(SecondStart).Assembly.Location));
             NoahBSIntegServerDblayer.DatabaseFile = Path.Combine(folder, "second.db3");
             WSILicenseManager.lfPath = folder;
             settings.ServiceAddress = WebAddress;
