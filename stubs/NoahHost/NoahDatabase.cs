@@ -51,7 +51,6 @@ namespace NoahHost
         private int _nextCategoryId = 1;
 
         private bool _autoNumbering = true;
-        private bool _disposed;
 
         public NoahDatabase()
         {
@@ -68,15 +67,8 @@ namespace NoahHost
         #region inspection
 
         public IReadOnlyList<Noah4Patient> Patients { get { lock (_lock) return _patients.Select(Copy).ToArray(); } }
-        public IReadOnlyList<Noah4Session> Sessions { get { lock (_lock) return _sessions.Select(Copy).ToArray(); } }
-        public IReadOnlyList<Noah4Action> Actions { get { lock (_lock) return _actions.Select(Copy).ToArray(); } }
-        public IReadOnlyList<Noah4User> Users { get { lock (_lock) return _users.Select(Copy).ToArray(); } }
-        public IReadOnlyList<Noah4Category> Categories { get { lock (_lock) return _categories.Select(Copy).ToArray(); } }
         public IReadOnlyList<HIPAALogRec> HipaaLog { get { lock (_lock) return _hipaaLog.ToArray(); } }
-        public IReadOnlyList<DatabaseNotification> Notifications { get { lock (_lock) return _notifications.ToArray(); } }
         public IReadOnlyList<InboxHandOver> InboxHandOvers { get { lock (_lock) return _inboxHandOvers.ToArray(); } }
-
-        public bool IsDisposed { get { lock (_lock) return _disposed; } }
 
         #endregion
 
@@ -576,9 +568,9 @@ namespace NoahHost
 
         #endregion
 
+        /// <summary>The database is held in memory only; there is nothing to release.</summary>
         public void Dispose()
         {
-            lock (_lock) _disposed = true;
         }
 
         #region helpers (call with the lock held)

@@ -32,7 +32,6 @@ namespace NoahHost
 
             stop.WaitOne();
             manager.Dispose();
-            db.Dispose();
             Console.WriteLine("NoahHost stopped.");
         }
 

@@ -117,11 +117,12 @@ namespace NoahWebIntegration.Tests
         }
 
         [Fact]
-        public void ImportedSettingsAreStoredAsTheirPreference()
+        public void ImportedSettingsAreUsedAtTheNextStart()
         {
-            string settings = "<ImportConfigurationSettings><AlwaysPromptForImport>true</AlwaysPromptForImport></ImportConfigurationSettings>";
-            _lib.Web().ImportConfigurationSettings(ConfigurationType.ImportConfigurationSettings, settings);
-            Assert.Equal(settings, Encoding.UTF8.GetString(NoahBSIntegServerDblayer.GetPreference((int)ConfigurationType.ImportConfigurationSettings)));
+            string folder = System.IO.Path.Combine(_lib.Folder, "settings");
+            System.IO.Directory.CreateDirectory(folder);
+            bool[] gotPatientAndResolve = SecondStart.Run(s => s.ImportAfterSettingsImport(folder, Documents.Import("PROMPT-1", "Paul", "Prompt")));
+            Assert.Equal(new[] { false, true }, gotPatientAndResolve);
         }
 
         [Fact]

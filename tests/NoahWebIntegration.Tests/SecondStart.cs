@@ -99,6 +99,30 @@ namespace NoahWebIntegration.Tests
             }
         }
 
+        /// <summary>
+        /// Imports settings that always ask to resolve, starts again and imports a new patient;
+        /// returns whether the host got the patient, and whether the patient went to be resolved.
+        /// </summary>
+        public bool[] ImportAfterSettingsImport(string folder, string patientDocument)
+        {
+            Prepare(folder, new ConfigurationSettings());
+            var binding = new System.ServiceModel.BasicHttpBinding();
+            using (var first = new NoahWebIntegrationManager(new NoahDatabase()))
+            {
+                typeof(NoahWebIntegrationManager).GetProperty("IsValidLicense").SetValue(first, true);
+                new System.ServiceModel.ChannelFactory<INoahBusinessIntegrationWebInterface>(binding, WebAddress).CreateChannel()
+                    .ImportConfigurationSettings(ConfigurationType.ImportConfigurationSettings, "<ImportConfigurationSettings><AlwaysPromptForImport>true</AlwaysPromptForImport></ImportConfigurationSettings>");
+            }
+            var db = new NoahDatabase();
+            using (var manager = new NoahWebIntegrationManager(db))
+            {
+                typeof(NoahWebIntegrationManager).GetProperty("IsValidLicense").SetValue(manager, true);
+                new System.ServiceModel.ChannelFactory<INoahBusinessIntegrationWebInterface>(binding, WebAddress).CreateChannel()
+                    .ImportPatients("BS-SITE", "bs-user", patientDocument);
+                return new[] { db.Patients.Count > 0, manager.IsResolveNeeded() };
+            }
+        }
+
         private static string[] CustomMetaData()
         {
             using (var manager = new NoahWebIntegrationManager(new NoahDatabase()))
