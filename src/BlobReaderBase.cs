@@ -76,7 +76,7 @@ namespace NoahWebIntegration
             m_rdr.BaseStream.Position = offset;
             int iLength = m_rdr.ReadInt32();
             byte[] data;
-            if (iLength - 8 - 4 < 1)
+            if (iLength - 8 < 1)
                 return null;
             uint type = m_rdr.ReadUInt32();
             if ((type & 0x80000000) != 0)

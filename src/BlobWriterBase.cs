@@ -113,6 +113,7 @@ namespace NoahWebIntegration
             catch (Exception ex)
             {
                 log4net.l.log.Error("WriteBlob: " + ex.ToString());
+                throw;
             }
             return m_wrt.BaseStream.Position;
         }

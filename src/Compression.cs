@@ -81,7 +81,7 @@ namespace NoahWebIntegration
             if (m_ZipType == ZipCompressionAssembly.ICSharpLib)
                 return DecompressWithSharpZipLib(s);
             else
-                return null;
+                return s;
         }
 
         private static byte[] DecompressWithSharpZipLib(byte[] s)

@@ -94,6 +94,7 @@ namespace NoahWebIntegration
 
             // XMLWrapper
             XmlElement xmlWrapperElement = CreateElement(doc, Namespaces.XMLWrapper, "NOAHDataExchange");
+            int wsiConformanceLevel = useWSIConformanceLevel > 0 ? useWSIConformanceLevel : WebIntegrationSettings.WebConfigSettings.WSIConformanceLevel;
             if (useWSIConformanceLevel > 0)
             {
                 if (useWSIConformanceLevel > 1)
@@ -208,14 +209,14 @@ namespace NoahWebIntegration
 
                 //export action data
                 XmlElement ActionElement = CreateElement(doc, Namespaces.Patient, "Action");
-                if (b4Delete && WebIntegrationSettings.WebConfigSettings.WSIConformanceLevel > 1)
+                if (b4Delete && wsiConformanceLevel > 1)
                 {
                     ActionElement.SetAttribute("operation", "Deleted");
                 }
-                bool bFieldDataFormatSupported = WebIntegrationSettings.WebConfigSettings.WSIConformanceLevel > 3 && !WebIntegrationSettings.WebConfigSettings.ForceFormat500 && ( action.DataFmtStd >= 500 );
+                bool bFieldDataFormatSupported = wsiConformanceLevel > 3 && !WebIntegrationSettings.WebConfigSettings.ForceFormat500 && ( action.DataFmtStd >= 500 );
 
                 AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "TypeOfData", typeofdata));                // Required Field
-                if ( WebIntegrationSettings.WebConfigSettings.WSIConformanceLevel > 3 )
+                if ( wsiConformanceLevel > 3 )
                     AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "DataFormat", bFieldDataFormatSupported ? action.DataFmtStd.ToString() : 500.ToString()));
                 AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "Description", GetData(action.Description)));
                 AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "ActionDate", GetDataAsDateTime(action.CreateDate)));
@@ -270,7 +271,7 @@ namespace NoahWebIntegration
                 }
                 AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "ActionGroup", GetDataAsDateTime(action.ActionGroup)));
                 AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "DeviceType", GetData((int)action.DeviceType)));
-                if (WebIntegrationSettings.WebConfigSettings.WSIConformanceLevel > 2)
+                if (wsiConformanceLevel > 2)
                     AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "ModuleId", GetData(action.ModuleID)));
 
                 AppendChild(Actions, ActionElement);
@@ -300,7 +301,7 @@ namespace NoahWebIntegration
                     nsmgr.AddNamespace("noah", datactypehttpnamespace);
 
                     //get node
-                    XmlNode noahXmlNode = doc.SelectSingleNode(string.Format("/noah:{0}", privatesectionname), nsmgr);
+                    XmlNode noahXmlNode = doc.SelectSingleNode(string.Format("/*/noah:{0}", privatesectionname), nsmgr);
 
                     //remove node
                     if (noahXmlNode != null && noahXmlNode.ParentNode != null)

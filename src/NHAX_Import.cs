@@ -399,7 +399,8 @@ namespace NoahWebIntegration
         private int LookUpActionID(int UniqueID)
         {
             
-            return m_ActionID2UniqueID[UniqueID];
+            int actionid;
+            return m_ActionID2UniqueID.TryGetValue(UniqueID, out actionid) ? actionid : 0;
         }
 
         private void UpdateActionRefs()

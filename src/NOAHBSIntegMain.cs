@@ -74,8 +74,9 @@ namespace NoahWebIntegration
         QueryDeleteInboxData(returnPeriodTime);
 
       }
-      catch
+      catch (Exception ex)
       {
+        LogWrapper.LogAsDevError(ex);
         return;
       }
       finally
@@ -86,7 +87,7 @@ namespace NoahWebIntegration
 
     private void QueryDeleteInboxData(DateTime dateTime)
     {
-      string condition = "LMOD > " + dateTime.ToShortDateString();
+      string condition = "LMOD < @p0";
       string[] source, description;
       int[] category, rowIds;
       DateTime[] logTime;
@@ -94,7 +95,7 @@ namespace NoahWebIntegration
       string[] user;
 
       NoahBSIntegServerDblayer noahBSIntegServerDblayer = new NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer();
-      noahBSIntegServerDblayer.GetINBOXData(condition, out source, out category, out logTime, out triggerFlags, out description, out rowIds, out user);
+      noahBSIntegServerDblayer.GetINBOXData(condition, out source, out category, out logTime, out triggerFlags, out description, out rowIds, out user, dateTime);
 
       foreach (int id in rowIds)
         noahBSIntegServerDblayer.DeleteFromIFInbox(id);

@@ -64,10 +64,9 @@ namespace NoahWebIntegration
             XmlNode node = innerNode.SelectSingleNode("//pt:Patients", nameSpace);
             if (node != null)
             {
-              XmlNode xmlNode2 = node.SelectSingleNode("//pt:Patient", nameSpace);
-              if (xmlNode2 != null)
+              foreach (XmlNode xmlNode2 in node.SelectNodes("//pt:Patient", nameSpace))
               {
-                string backEndSystemPatientId = GetElementData(xmlNode2, "//pt:BackEndSystemPatientId", nameSpace);
+                string backEndSystemPatientId = GetElementData(xmlNode2, "pt:BackEndSystemPatientId", nameSpace);
                 if (backEndSystemPatientId == string.Empty)
                   return false;
                 if (backEndSystemPatientId.Length > 4)
@@ -79,8 +78,9 @@ namespace NoahWebIntegration
                     return false;
                   }
                 }
-                return true;
+                validationResult = true;
               }
+              return validationResult;
             }
           }
         }

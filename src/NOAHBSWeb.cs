@@ -65,6 +65,7 @@ namespace NoahWebIntegration
         LogWrapper.LogAsDevFormatted(LogLevels.logERROR, "NOAHBSWeb.PatientUpdate", "Exception {0}", e);
         NoahBSIntegServerDblayer.PutINBOXLogData(System.DateTime.Now, 103,
 "Data received could not be inserted, exception received", 0, oldBackEndSystemPatientId, backEndSystemPatientId, "", e.Message, backEndSystemPatientId);
+        throw;
       }
       finally
       {
@@ -87,6 +88,7 @@ namespace NoahWebIntegration
       catch (Exception e)
       {
         LogWrapper.LogAsDevFormatted(LogLevels.logERROR, "Exception caught", "{0}", e);
+        throw;
       }
       finally
       {
@@ -296,6 +298,7 @@ namespace NoahWebIntegration
       var thread = new Thread(
       (arg) =>
       {
+        AppDomain domain = null;
         try
         {
           // Put all additional settings in the dictionary
@@ -314,7 +317,7 @@ namespace NoahWebIntegration
           // in order to work in a separate application domain, we implement the loader class which will
           // be working in a different domain space.
           LogWrapper.LogAsDevDebugFormatted("NOAHBSWeb.GetImageOfAudiogramData", "Creating separate Application domain");
-          AppDomain domain = AppDomain.CreateDomain("ImageCreatorAppDomain");
+          domain = AppDomain.CreateDomain("ImageCreatorAppDomain");
           Loader loader = (NOAHBSWeb.Loader)domain.CreateInstanceAndUnwrap(typeof(NOAHBSWeb.Loader).Assembly.FullName, typeof(NOAHBSWeb.Loader).FullName);
           loader.LoadAssembly(assemblyfilename);
 
@@ -342,6 +345,11 @@ namespace NoahWebIntegration
         {
           LogWrapper.LogAsDevError(e, "NOAHBSWeb.GetImageOfData:");
           ExceptionFromThread = e;
+        }
+        finally
+        {
+          if (domain != null)
+            AppDomain.Unload(domain);
         }
       }
       );

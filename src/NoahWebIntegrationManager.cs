@@ -347,7 +347,7 @@ namespace NoahWebIntegration
 
         private void WSiworkthread()
         {
-            while (true)
+            while (!disposed)
             {
                 try
                 {
@@ -588,7 +588,11 @@ namespace NoahWebIntegration
                         _NOAHBSIntegHost.doResendJob -= NoahbsIntegHostOnDoResendJob;
                         _NOAHBSIntegHost.doStatusJob -= NoahbsIntegHostOnDoStatusJob;
                         if (_surveillancetimer != null)
-                            _surveillancetimer.Stop();
+                            _surveillancetimer.Dispose();
+                        if (smtClient != null)
+                            smtClient.Dispose();
+                        if (lfWatcher != null)
+                            lfWatcher.Dispose();
                         _NOAHBSIntegHost.Close();
                         _NOAHBSIntegHost = null;
                     }
@@ -706,6 +710,7 @@ namespace NoahWebIntegration
                 NHAX_Import import = new NHAX_Import(e.patientData, m_DatabaseCallback, true);
                 int patientinboxid; 
                 int returnCode  = import.ImportPatient(out patientinboxid);
+                patientid = returnCode;
                 if (returnCode < 0)
                 {
                     // patient needs resolve
@@ -714,6 +719,7 @@ namespace NoahWebIntegration
                     }
                     returnCode = _NOAHBSIntegHost.InsertIntoInbox(e.patientData);
                     _NOAHBSIntegHost.UpdateTriggerFlag(returnCode, false);
+                    patientinboxid = -1;
                 }
                 Noah4Patient patient = m_DatabaseCallback.GetNoah4Patient(returnCode);
                 HIPAAActivityInf? importtype = null;
@@ -1150,14 +1156,7 @@ namespace NoahWebIntegration
                 {
                     log.DebugFormat("NoahWebIntegrationManager.ConfigurationImport: Enter");
                 }
-                char[] chars =  patientDataReceivedArg.Data.ToCharArray();
-                byte[] blob = new byte[chars.Length];
-                int index = 0;
-                foreach (char c in chars)
-                {
-                    blob[index] = Convert.ToByte(c);
-                    index++;
-                }
+                byte[] blob = System.Text.Encoding.UTF8.GetBytes(patientDataReceivedArg.Data);
                 NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.PutPreference((Int32)patientDataReceivedArg.TypeOfConfiguration, blob);
             }
             catch (Exception ex)
@@ -1179,6 +1178,7 @@ namespace NoahWebIntegration
             try
             {
                 string actionErrorStr = string.Empty;
+                bool actionFailed = false;
                 if (_log.IsDebugEnabled)
                 {
                     _log.DebugFormat("NoahWebIntegrationManager.PatientDataImport: Enter:");
@@ -1271,12 +1271,13 @@ namespace NoahWebIntegration
                             else
                             {
                                 _NOAHBSIntegHost.UpdateTriggerFlag(_InboxId, false);
+                                actionFailed = true;
                                 _log.ErrorFormat("Public data in action could not be validated: {0}", actionErrorStr);
                             }
                         }
                     }
 
-                    _NOAHBSIntegHost.UpdateTriggerFlag(_InboxId, true);
+                    _NOAHBSIntegHost.UpdateTriggerFlag(_InboxId, !actionFailed);
                     string actionids = string.Empty;
                     if (patientActions.Actions != null)
                     {
@@ -1423,6 +1424,7 @@ namespace NoahWebIntegration
                         noah4WSIPatientActions = new Noah4WSIPatientActions();
                         noah4WSIPatientActions.Noah4Patient = import.GetImportPatientForResolve();
                         noah4WSIPatientActions.FullPatientImport = GetByteArray(aPatMes.Split(',').ToList());
+                        noah4WSIPatientActions.WSIDbId = ids[index];
 
                     }
                     index++;
@@ -1889,17 +1891,10 @@ namespace NoahWebIntegration
                                 case "PublicData":
                                     
                                     byte[] blob = null;
-                                    int index = 0;
                                     
                                     string strblob = reader.ReadInnerXml();
-                                    blob = new byte[strblob.Length];
-
-                                    foreach (char c in strblob)
-                                    {
-                                        blob[index] = Convert.ToByte(c);
-                                        index++;
-                                    }
-                                    if (index > 0){
+                                    blob = System.Text.Encoding.UTF8.GetBytes(strblob);
+                                    if (blob.Length > 0){
                                         List<Noah4Action> n4a = patientSessionActionses[patientlistindex].Actions;
                                         if (n4a != null){
                                             n4a[actionListIndex].PublicBlob = blob;
@@ -2116,7 +2111,7 @@ namespace NoahWebIntegration
         {
             try
             {
-                while (true)
+                while (!disposed)
                 {
                     try
                     {

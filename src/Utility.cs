@@ -184,6 +184,7 @@ namespace NoahWebIntegration
             {
                 if (!Int32.TryParse(node.Value, out retval))
                 {
+                    retval = 1;
                     if (NoahLog.l.IsDebugEnabled)
                     {
                         NoahLog.l.DebugFormat("Utility.GetWsiLevelAttribute: Unable to parse WSIConformanceLevel", node.Value);

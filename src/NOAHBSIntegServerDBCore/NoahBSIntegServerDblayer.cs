@@ -178,11 +178,12 @@ CREATE TABLE IF NOT EXISTS TransmitLog (ID INTEGER PRIMARY KEY AUTOINCREMENT, Lo
         }
 
         /// <summary>
-        /// The rows that the condition selects; the condition is the WHERE clause as given.
+        /// The rows that the condition selects; the condition is the WHERE clause as given, its
+        /// values the parameters @p0, @p1, ...
         /// </summary>
-        public void GetINBOXData(string condition, out string[] source, out int[] category, out DateTime[] logTime, out bool[] triggerFlags, out string[] description, out int[] rowIds, out string[] user)
+        public void GetINBOXData(string condition, out string[] source, out int[] category, out DateTime[] logTime, out bool[] triggerFlags, out string[] description, out int[] rowIds, out string[] user, params object[] values)
         {
-            var rows = ReadInbox(condition);
+            var rows = ReadInbox(condition, values);
             source = rows.ConvertAll(r => r.Data).ToArray();
             category = rows.ConvertAll(r => r.Category).ToArray();
             logTime = rows.ConvertAll(r => r.LMOD).ToArray();

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using NoahDataObjects;
+using NoahSystemCS_SharedLib;
 using Xunit;
 
 namespace NoahWebIntegration.Tests
@@ -24,12 +26,17 @@ namespace NoahWebIntegration.Tests
         {
             int patient;
             int[] actions = _lib.AddPatient("EXP-1", out patient, "Manual export");
+            Noah4Action withPrivateData = _lib.Db.GetNoah4ActionFromID(actions[0]);
+            withPrivateData.PublicBlob = Encoding.UTF8.GetBytes(Documents.AudiogramData.Replace("</Audiogram>", "<PrivateAudiogramData>private</PrivateAudiogramData></Audiogram>"));
+            _lib.Db.PutNoah4Action(withPrivateData);
 
             _lib.Manager.ExportPatientActions(patient, actions, "SITE-1", "noah-user", "bs-user");
 
             string[] call = _lib.Received().Single(r => r[4].Contains("Manual export"));
             Assert.Equal(new[] { "SITE-1", "noah-user", "bs-user" }, call.Take(3).ToArray());
             Assert.Contains("<pt:BackEndSystemPatientId>EXP-1</pt:BackEndSystemPatientId>", call[4]);
+            Assert.Contains("<Tone>20</Tone>", call[4]);
+            Assert.DoesNotContain("PrivateAudiogramData", call[4]);
             Assert.Contains(_lib.Db.HipaaLog, h => h.PatientNo == patient && h.ActivityInf == HIPAAActivityInf.NHAX_ACTION_EXPORT);
             Assert.Contains(string.Format("Sending Action:{0}, PatientID={1}, NoahUserID=noah-user", actions[0], patient), _lib.Sql("SELECT Message FROM OutboxLog"));
         }
@@ -88,6 +95,11 @@ namespace NoahWebIntegration.Tests
             Assert.Equal("bs-user", _lib.Received().Single(r => r[4].Contains("Queried action"))[2]);
             Assert.True(LibraryFixture.WaitFor(() => _lib.Web().Status(job).Single().queued == 0 && _lib.Web().Status(job).Single().pending == 0));
             Assert.Empty(_lib.ReceivedWith("Not queried action"));
+
+            _lib.AddPatient("BES-3", out patient, "Level four action");
+            _lib.Web().DoQuery("bs-user", "<BESQuery WSIConformanceLevel=\"4\" xmlns=\"http://www.privevex.com/BESQuery.xsd\"><BESPIDS><BESPID>BES-3</BESPID></BESPIDS></BESQuery>");
+            Assert.True(LibraryFixture.WaitFor(() => _lib.ReceivedWith("Level four action").Count == 1));
+            Assert.Contains("<pt:DataFormat>500</pt:DataFormat>", _lib.ReceivedWith("Level four action")[0]);
         }
 
         [Fact]

@@ -44,6 +44,12 @@ namespace NoahWebIntegration.Tests
             Assert.Contains(_lib.Db.HipaaLog, h => h.PatientNo == patient.ID && h.ActivityInf == HIPAAActivityInf.NHAX_PATIENT_IMPORT);
             Assert.Equal(new[] { "1" }, _lib.Sql("SELECT TriggerFlag FROM IFInbox WHERE BsUser = 'import-user'"));
             Assert.Contains("Row inserted", _lib.Sql("SELECT Text FROM IFInboxLog WHERE BsUser = 'import-user' AND ReturnCode = 0"));
+
+            string omega = Documents.AudiogramData.Replace("20", "20 \u03A9");
+            _lib.Web().ImportPatients("BS-SITE", "import-user-2", Documents.Import("IMP-3", "Ida", "Import", Documents.Action("Omega audiogram", omega) + Documents.Action("Empty audiogram", "")));
+            action = _lib.Db.GetNoah4SessionsForPatient(Patient("IMP-3").ID).SelectMany(s => _lib.Db.GetNoah4ActionsForSession(s.ID)).Single();
+            Assert.Equal(omega, Encoding.UTF8.GetString(action.PublicBlob));
+            Assert.Equal(new[] { "0" }, _lib.Sql("SELECT TriggerFlag FROM IFInbox WHERE BsUser = 'import-user-2'"));
         }
 
         [Theory]
@@ -51,12 +57,15 @@ namespace NoahWebIntegration.Tests
         [InlineData("NOAH-0001", "101,103")]
         [InlineData("SCHEMA-1", "100,103")]
         [InlineData("BROKEN-1", "103")]
+        [InlineData("TWO-1", "101,103")]
         public void RefusedDocumentsAreLoggedWithTheirCodeAndFault(string bespid, string codes)
         {
             string user = "refused-" + Guid.NewGuid().ToString("N");
             string document = Documents.Import(bespid, "Rita", "Refused");
             if (bespid == "SCHEMA-1")
                 document = document.Replace("pt:City", "pt:Town");
+            if (bespid == "TWO-1")
+                document = document.Replace("</pt:Patients>", Documents.Import("NOAH-0002", "Rita", "Refused").Split(new[] { "<pt:Patients>", "</pt:Patients>" }, StringSplitOptions.None)[1] + "</pt:Patients>");
             if (bespid == "BROKEN-1")
                 document = document.Substring(0, document.Length - 10);
 
@@ -111,7 +120,7 @@ namespace NoahWebIntegration.Tests
             Assert.Equal(moved, _lib.Db.GetPatientIdByBackEndSystemPatientId("NEW-1"));
             Assert.Contains(_lib.Db.HipaaLog, h => h.PatientNo == moved && h.ActivityInf == HIPAAActivityInf.NHAX_PATIENT_MOVE);
 
-            _lib.Web().PatientUpdate("NEW-1", "TAKEN-1");
+            Assert.ThrowsAny<FaultException>(() => _lib.Web().PatientUpdate("NEW-1", "TAKEN-1"));
             Assert.Equal(moved, _lib.Db.GetPatientIdByBackEndSystemPatientId("NEW-1"));
             Assert.Contains("103", _lib.Sql("SELECT ReturnCode FROM IFInboxLog WHERE NewBespid = 'TAKEN-1'"));
         }

@@ -111,7 +111,7 @@ namespace NoahWebIntegration.Tests
             {
                 typeof(NoahWebIntegrationManager).GetProperty("IsValidLicense").SetValue(first, true);
                 new System.ServiceModel.ChannelFactory<INoahBusinessIntegrationWebInterface>(binding, WebAddress).CreateChannel()
-                    .ImportConfigurationSettings(ConfigurationType.ImportConfigurationSettings, "<ImportConfigurationSettings><AlwaysPromptForImport>true</AlwaysPromptForImport></ImportConfigurationSettings>");
+                    .ImportConfigurationSettings(ConfigurationType.ImportConfigurationSettings, "<ImportConfigurationSettings><!-- \u03A9 --><AlwaysPromptForImport>true</AlwaysPromptForImport></ImportConfigurationSettings>");
             }
             var db = new NoahDatabase();
             using (var manager = new NoahWebIntegrationManager(db))

@@ -65,17 +65,20 @@ namespace NoahWebIntegration.Tests
         }
 
         [Fact]
-        public void DailyCleanUpDeletesTheInboxRowsThatItsConditionSelects()
+        public void DailyCleanUpDeletesTheInboxRowsOlderThanTheKeepPeriod()
         {
             var main = new NOAHBSIntegMain();
             var store = new NoahBSIntegServerDblayer();
             NoahBSIntegServerDblayer.PutPreference(4, Encoding.UTF8.GetBytes("30"));
-            int row = store.PutINBOXData("cleanup-user", 0, "Import", Encoding.UTF8.GetBytes("<d/>"));
+            int old = store.PutINBOXData("cleanup-user", 0, "Import", Encoding.UTF8.GetBytes("<d/>"));
+            int row = store.PutINBOXData("cleanup-user", 0, "Import", Encoding.UTF8.GetBytes("<e/>"));
+            _lib.Sql("UPDATE IFInbox SET LMOD = '2000-01-01 00:00:00' WHERE RowID = " + old);
             Assert.Equal(Encoding.UTF8.GetBytes("30"), main.GetNoahBsPreference(4));
 
             main.DoCleanUp(null, null);
 
-            Assert.Empty(_lib.Sql("SELECT RowID FROM IFInbox WHERE RowID = " + row));
+            Assert.Empty(_lib.Sql("SELECT RowID FROM IFInbox WHERE RowID = " + old));
+            Assert.Equal(new[] { row.ToString() }, _lib.Sql("SELECT RowID FROM IFInbox WHERE RowID = " + row));
         }
 
         [Fact]

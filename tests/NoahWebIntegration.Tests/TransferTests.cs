@@ -71,9 +71,10 @@ namespace NoahWebIntegration.Tests
             byte[] record = _lib.Transfer().PatientRecordTransfer("TR-2");
             _lib.Db.DeletePatient(source);
 
-            _lib.Transfer().PatientRecordReceive("SITE-2", "bs-user", record);
+            int received = _lib.Transfer().PatientRecordReceive("SITE-2", "bs-user", record);
 
             int patient = _lib.Db.GetPatientIdByBackEndSystemPatientId("TR-2");
+            Assert.Equal(patient, received);
             Assert.NotEqual(source, patient);
             Noah4Action[] actions = _lib.Db.GetNoah4SessionsForPatient(patient).SelectMany(s => _lib.Db.GetNoah4ActionsForSession(s.ID)).ToArray();
             Assert.Equal(new[] { "First action", "Second action", "Third action" }, actions.Select(a => a.Description).OrderBy(d => d));
@@ -117,6 +118,7 @@ namespace NoahWebIntegration.Tests
             _lib.Db.PutNoah4Patient(new Noah4Patient { FirstName = "Other", LastName = "Holder", PatientNo = "TR-4-NO" });
             byte[] conflicting = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(record).Replace("BackEndSystemPatientId=\"TR-4\"", "BackEndSystemPatientId=\"TR-5\"").Replace("<Patient ", "<Patient PatientNo=\"TR-4-NO\" "));
 
+            int hipaaRecords = _lib.Db.HipaaLog.Count;
             _lib.Db.IsAutoNumberingEnabled = false;
             try
             {
@@ -130,6 +132,10 @@ namespace NoahWebIntegration.Tests
             Assert.Equal(-1, _lib.Db.GetPatientIdByBackEndSystemPatientId("TR-5"));
             Noah4WSIPatientActions waiting = _lib.Manager.GetPatientsToResolve().Single(p => p.Noah4Patient != null && p.Noah4Patient.BackEndSystemPatientId == "TR-5");
             Assert.Equal(conflicting, waiting.FullPatientImport);
+            Assert.Equal(hipaaRecords, _lib.Db.HipaaLog.Count);
+
+            Assert.Equal(1, _lib.Manager.UpdateResolvedPatientInWSI(waiting.WSIDbId));
+            Assert.DoesNotContain(_lib.Manager.GetPatientsToResolve(), p => p.Noah4Patient != null && p.Noah4Patient.BackEndSystemPatientId == "TR-5");
         }
     }
 }
