@@ -1018,8 +1018,7 @@ namespace NoahWebIntegration
                 
         private NoahSystemCS_SharedLib.Noah4Patient SetIncommingValues(NoahSystemCS_SharedLib.Noah4Patient noah4Patient, Noah4PatientDirectory iDirectory)
         {
-            NoahSystemCS_SharedLib.Noah4Patient  dbpatient = new NoahSystemCS_SharedLib.Noah4Patient();
-            dbpatient = noah4Patient;
+            NoahSystemCS_SharedLib.Noah4Patient  dbpatient = noah4Patient;
 
             dbpatient.LastModifiedDate = DateTime.Now;            
             
@@ -1206,8 +1205,7 @@ namespace NoahWebIntegration
 
         internal byte[] ReadBlob(long offset)
         {
-            byte[] data = reader.ReadBlob(offset);
-            return data;
+            return reader.ReadBlob(offset);
         }
 
         public void Dispose()

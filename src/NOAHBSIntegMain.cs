@@ -67,7 +67,6 @@ namespace NoahWebIntegration
         {
           return;
         }
-        NoahBSIntegServerDblayer noahBSIntegServerDblayer = new NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer();
         DateTime returnPeriodTime = System.DateTime.Now;
         System.TimeSpan DateTimeSpan = new System.TimeSpan(Convert.ToInt32(strReturnPeriodTime), 0, 0, 0);
         returnPeriodTime = returnPeriodTime - DateTimeSpan;

@@ -55,11 +55,9 @@ namespace NoahWebIntegration
       nameSpace.AddNamespace("aud", "http://www.privevex.com/Measurement/Audiogram");
       foreach (XmlNode xmlNode in xmlDoc.ChildNodes)
       {
-
-        XmlNode xmlNode1 = xmlNode;
-        if (xmlNode1.Name == "NOAHDataExchange")
+        if (xmlNode.Name == "NOAHDataExchange")
         {
-          foreach (XmlNode innerNode in xmlNode1.ChildNodes)
+          foreach (XmlNode innerNode in xmlNode.ChildNodes)
           {
             XmlNode node = innerNode.SelectSingleNode("//pt:Patients", nameSpace);
             if (node != null)

@@ -53,12 +53,11 @@ namespace NoahWebIntegration
       {
         LogWrapper.LogAsDevDebugFormatted("NOAHBSWeb.PatientUpdate", "Old {0}, New {1} Enter", oldBackEndSystemPatientId, backEndSystemPatientId);
         noahBSIntegServerDblayer = new NoahBSIntegServerDblayer();
-        object obj = new object();
         PatientDataReceivedArg patientDataReceivedArg = new PatientDataReceivedArg();
         patientDataReceivedArg.BesPid = backEndSystemPatientId;
         patientDataReceivedArg.OldBesPid = oldBackEndSystemPatientId;
         patientDataReceivedArg.WebInputEnum = WebInputEnum.PatientUpdate;
-        OnPatientImport(obj, patientDataReceivedArg);
+        OnPatientImport(new object(), patientDataReceivedArg);
       }
       catch (Exception e)
       {
@@ -78,12 +77,11 @@ namespace NoahWebIntegration
       try
       {
         LogWrapper.LogAsDevDebugFormatted("NOAHBSWeb.ImportConfigurationSettings", "Enter");
-        object obj = new object();
         PatientDataReceivedArg patientDataReceivedArg = new PatientDataReceivedArg();
         patientDataReceivedArg.Data = data;
         patientDataReceivedArg.TypeOfConfiguration = cfgType;
         patientDataReceivedArg.WebInputEnum = WebInputEnum.ConfigurationImport;
-        OnPatientImport(obj, patientDataReceivedArg);
+        OnPatientImport(new object(), patientDataReceivedArg);
       }
       catch (Exception e)
       {
@@ -127,20 +125,18 @@ namespace NoahWebIntegration
             (DateTime.Now, 101, "Bs patient id could not be validated", 0, "", "", data, "", BusinessSystemUser);
           throw new ApplicationException("Bs patient id could not be validated");
         }
-        source = new byte[data.Length];
         source = new UTF8Encoding().GetBytes(data);
         int rowID = noahBSIntegServerDblayer.PutINBOXData(BusinessSystemUser, 0, "Import", source);
         if (inboxId > -1)
           noahBSIntegServerDblayer.UpdateFkInboxId(inboxId, rowID);
         NoahBSIntegServerDblayer.PutINBOXLogData(System.DateTime.Now, 0, "Row inserted", rowID, "", "", data, "", BusinessSystemUser);
-        object obj = new object();
         PatientDataReceivedArg patientDataReceivedArg = new PatientDataReceivedArg();
         patientDataReceivedArg.BusinessSystemUser = BusinessSystemUser;
         patientDataReceivedArg.Data = data;
         patientDataReceivedArg.NoahLocation = NoahLocation;
         patientDataReceivedArg.InboxId = rowID;
         patientDataReceivedArg.WebInputEnum = WebInputEnum.PatientImport;
-        OnPatientImport(obj, patientDataReceivedArg);
+        OnPatientImport(new object(), patientDataReceivedArg);
       }
       catch (Exception e)
       {
@@ -219,9 +215,7 @@ namespace NoahWebIntegration
 
     private string GetImageCreatorAssemblyPath()
     {
-      var ass = Assembly.GetExecutingAssembly();
-      var path = Path.GetDirectoryName(ass.Location);
-      return path;
+      return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
     }
 
     private string NullOrLength(string s)

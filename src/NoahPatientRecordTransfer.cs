@@ -24,10 +24,9 @@ namespace NoahWebIntegration
       LogWrapper.LogAsDevDebug("PatientRecordTransfer called");
       PatientRecordTransferArg patientDataArg = new PatientRecordTransferArg();
       patientDataArg.BusinessSystemPatientId = BusinessSystemPatientId;
-      object obj = new object();
       if (delPatientRecordTransfer != null)
       {
-        return delPatientRecordTransfer(obj, patientDataArg);
+        return delPatientRecordTransfer(new object(), patientDataArg);
       }
       return null;
     }
@@ -48,10 +47,9 @@ namespace NoahWebIntegration
       patientDataArg.BusinessSystemUserId = BusinessSystemUserId;
       patientDataArg.NoahLocation = NoahLocation;
       patientDataArg.patientData = patientData;
-      object obj = new object();
       if (delPatientRecordRecived != null)
       {
-        return delPatientRecordRecived(obj, patientDataArg);
+        return delPatientRecordRecived(new object(), patientDataArg);
       }
       return -1;
     }

@@ -180,8 +180,7 @@ namespace NoahWebIntegration
         /// <returns>byte[] with data</returns>
         byte[] GetByteArray(List<string> datas)
         {
-            byte[] blob = null;
-            blob = new byte[datas.Count];
+            byte[] blob = new byte[datas.Count];
             int index = 0;
             foreach(string dataItem in datas)
             {
@@ -237,7 +236,7 @@ namespace NoahWebIntegration
                 NOAHBSIntegServerDBCore.WSIIFInboxLog[] inboxinboxlogs = null;
                 NOAHBSIntegServerDBCore.WSITransmitLog[] transmitlogs = null;
                 
-                bool EMailConsecurtiveSend = int.TryParse(_EmailConfigurationSettings.EMailConsecurtiveSend, out transTime); ;
+                bool EMailConsecurtiveSend = int.TryParse(_EmailConfigurationSettings.EMailConsecurtiveSend, out transTime);
                 DateTime lastTimeForSend = NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetLastSendDateTimeStamp();
                 if (EMailConsecurtiveSend)
                 {
@@ -322,8 +321,7 @@ namespace NoahWebIntegration
 
         private string GetTransmitErrStr(int transmitErrors)
         {
-            string transError = string.Format( "{0} Transmit errors recived", transmitErrors);
-            return transError;
+            return string.Format( "{0} Transmit errors recived", transmitErrors);
         }
 
         private string GetInBoxErrStr(int inboxError100, int inboxError101, int inboxError103)
@@ -1013,21 +1011,16 @@ namespace NoahWebIntegration
             {
                 case NOAHBSIntegServerDBCore.ConfigurationType.ConfigurationSettings:
                     serializer = new XmlSerializer(typeof(NOAHBSIntegServerDBCore.ConfigurationSettings));
-                    
-                    settings = new object() as NOAHBSIntegServerDBCore.ConfigurationSettings;
                     break;
                 case NOAHBSIntegServerDBCore.ConfigurationType.ImportConfigurationSettings:
                     serializer = new XmlSerializer(typeof(NOAHBSIntegServerDBCore.ImportConfigurationSettings));
-                    settings = new object() as NOAHBSIntegServerDBCore.ImportConfigurationSettings;
                     break;
                 case NOAHBSIntegServerDBCore.ConfigurationType.EmailConfigurationSettings:
                     serializer = new XmlSerializer(typeof(NOAHBSIntegServerDBCore.EmailConfigurationSettings));
-                    settings = new object() as NOAHBSIntegServerDBCore.EmailConfigurationSettings;
                     break;
 
                 case NOAHBSIntegServerDBCore.ConfigurationType.PatientRecordTransferSettings:
                     serializer = new XmlSerializer(typeof(NOAHBSIntegServerDBCore.PatientRecordTransferSettings));
-                    settings = new object() as NOAHBSIntegServerDBCore.PatientRecordTransferSettings;
                     break;
             }
 
@@ -1202,7 +1195,6 @@ namespace NoahWebIntegration
 
                         _NOAHBSIntegHost.UpdateTriggerFlag(_InboxId, false);
                         var enc = new System.Text.UTF8Encoding();
-                        var blob = enc.GetBytes(dataReceivedArg.Data);
                         m_DatabaseCallback.InformNoahCloudOnChangeInBackendSystem(dataReceivedArg.InboxId, patientActions.Patient, patientActions.Actions, enc.GetBytes(dataReceivedArg.Data));
                         DatabaseNotification dbNotification = new DatabaseNotification();
                         dbNotification.SendTo = DatabaseNotification.SendOptions.None;
@@ -1602,9 +1594,8 @@ namespace NoahWebIntegration
             return ImportPatientType.Insert;
         }
 
-        private ImportPatientType CheckMatch(Noah4Patient noah4Patient, Noah4Patient n4Patient)
+        private ImportPatientType CheckMatch(Noah4Patient noah4Patient, Noah4Patient n4)
         {
-            Noah4Patient n4 = n4Patient;
             if (n4 == null) return ImportPatientType.Resolve;
             if (n4.FirstName != noah4Patient.FirstName) return ImportPatientType.Resolve;
             if (n4.LastName != noah4Patient.LastName) return ImportPatientType.Resolve;
@@ -1890,10 +1881,7 @@ namespace NoahWebIntegration
                                     break;
                                 case "PublicData":
                                     
-                                    byte[] blob = null;
-                                    
-                                    string strblob = reader.ReadInnerXml();
-                                    blob = System.Text.Encoding.UTF8.GetBytes(strblob);
+                                    byte[] blob = System.Text.Encoding.UTF8.GetBytes(reader.ReadInnerXml());
                                     if (blob.Length > 0){
                                         List<Noah4Action> n4a = patientSessionActionses[patientlistindex].Actions;
                                         if (n4a != null){

@@ -86,8 +86,6 @@ namespace NoahWebIntegration
         {
             String sFormat = "yyyy-MM-ddTHH:mm:ss";
             String sFormatNoTime = "yyyy-MM-dd";
-            String sDentalFormat = "dd.MM.yy";
-            String sHighPrecisionDatetimeFormat = "yyyy-MM-ddTHH:mm:ss:fff";
 
             if (AsNoah3)
             {
@@ -136,8 +134,6 @@ namespace NoahWebIntegration
         {
             String sFormat = "yyyy-MM-ddTHH:mm:ss";
             String sFormatNoTime = "yyyy-MM-dd";
-            String sDentalFormat = "dd.MM.yy";
-            String sHighPrecisionDatetimeFormat = "yyyy-MM-ddTHH:mm:ss:fff";
             if (!(value == DateTime.MinValue))
             {
                 if (true == bIncludeTime)

@@ -162,8 +162,7 @@ namespace NoahWebIntegration
                             if (!string.IsNullOrWhiteSpace(installdir))
                             {
                                 string filename = Path.GetFileName(Assembly.GetExecutingAssembly().Location) + ".config";
-                                string filepath = Path.Combine(installdir, filename);
-                                return filepath;
+                                return Path.Combine(installdir, filename);
                             }
                         }
                     }

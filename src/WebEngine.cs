@@ -126,10 +126,7 @@ namespace NoahWebIntegration {
         /// </summary>
         /// <returns>path to Noah</returns>
         public static String GetSchemaFolderBase() {
-            string result = string.Empty;
-            Util.NoahVersion version = new Util.NoahVersion();
-            result = Util.GetNoah4InstallationPath();
-            return result;
+            return Util.GetNoah4InstallationPath();
         }
         #endregion
 

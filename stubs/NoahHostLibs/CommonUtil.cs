@@ -14,10 +14,6 @@ namespace HIMSA.Noah.CommonUtil
 
     public static class Util
     {
-        public class NoahVersion
-        {
-        }
-
         /// <summary>
         /// The host's installation folder, where its libraries lie; the WSI schemas lie in its WSI folder.
         /// </summary>
