@@ -148,7 +148,7 @@ namespace NoahWebIntegration
             PatientMiddlename = patient.MiddleName;
             PatientNo = patient.PatientNo;
             AppendChild(patientElement, CreateElement(doc, Namespaces.Patient, "MiddleName", GetData(patient.MiddleName), false));
-            AppendChild(patientElement, CreateElement(doc, Namespaces.Patient, "ActivePatient", GetData((patient.ActivePatient != 0 ? 1 : 0) != 0), false));
+            AppendChild(patientElement, CreateElement(doc, Namespaces.Patient, "ActivePatient", GetData(patient.ActivePatient != 0), false));
             string gendertxt = "NotRecorded";
             switch (patient.Gender)
             {
@@ -270,7 +270,7 @@ namespace NoahWebIntegration
                     }
                 }
                 AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "ActionGroup", GetDataAsDateTime(action.ActionGroup)));
-                AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "DeviceType", GetData((int)action.DeviceType)));
+                AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "DeviceType", GetData(action.DeviceType)));
                 if (wsiConformanceLevel > 2)
                     AppendChild(ActionElement, CreateElement(doc, Namespaces.Patient, "ModuleId", GetData(action.ModuleID)));
 

@@ -48,7 +48,7 @@ namespace NoahWebIntegration
                 if (this.Data == null)
                     throw new ArgumentException("ErrorMessagesRes:tbInvalidImportFile");
 
-                this.rootsection = (RootxSection)Nha_utils.RawDeserialize(this.Data, ((object)this.rootsection).GetType());
+                this.rootsection = (RootxSection)Nha_utils.RawDeserialize(this.Data, typeof(RootxSection));
             }
             catch (System.Exception ex)
             {
@@ -60,7 +60,7 @@ namespace NoahWebIntegration
         public void NHAx_ImportUserSection()
         {
             NoahSystemCS_SharedLib.Noah4User[] users = m_DatabaseCallback.GetUsers();
-            byte[] doc = (byte[])  ReadBlob(rootsection.UserOffset);
+            byte[] doc = ReadBlob(rootsection.UserOffset);
             
             //we got users
             XmlDocument xmlDoc = new XmlDocument();
@@ -293,7 +293,7 @@ namespace NoahWebIntegration
                         default:
                             if (sData.Length > 0)
                             {
-                                b = (0 != short.Parse(sData) ? true : false);
+                                b = 0 != short.Parse(sData);
                             }
                             break;
                     }

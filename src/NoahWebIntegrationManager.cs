@@ -1007,7 +1007,7 @@ namespace NoahWebIntegration
         {
             XmlSerializer serializer = null;
             object settings = null;
-            switch ((NOAHBSIntegServerDBCore.ConfigurationType)type)
+            switch (type)
             {
                 case NOAHBSIntegServerDBCore.ConfigurationType.ConfigurationSettings:
                     serializer = new XmlSerializer(typeof(NOAHBSIntegServerDBCore.ConfigurationSettings));
@@ -1539,7 +1539,7 @@ namespace NoahWebIntegration
                                     if (log.IsDebugEnabled) {
                                         log.DebugFormat("NoahWebIntegrationManager.GetImportPatientType: Mathing existing on many fields. UpdateIncludingBespid");
                                     }
-                                    noah4Patient.ID = (int)patientIds.GetValue(0);
+                                    noah4Patient.ID = patientIds[0];
                                     return ImportPatientType.UpdateIncludingBespid;
                                 }
 
@@ -1664,7 +1664,7 @@ namespace NoahWebIntegration
                         string[] splitstr = reader.Name.Split(':');
                         if (splitstr.Length == 2)
                         {
-                            switch (splitstr.GetValue(1) as string)
+                            switch (splitstr[1])
                             {
                                 case "Patient":
                                     patientSessionActionses.Capacity += 1;
