@@ -322,14 +322,14 @@ namespace NoahWebIntegration
        private void WriteRootSection()
        {
            writer.Position = 0;          
-           writer.WriteBlob(Nha_utils.RawSerialize(rootsection), 513,false);
+           writer.WriteBlob(Nha_utils.RawSerialize(rootsection), (uint)NHAxFileSections.ROOTSECTION,false);
        }
        
        public NHAX_Export(IWebDatabaseCallback dbcb)
        {
           
                m_DatabaseCallback = dbcb;
-               rootsection.MagicNumber = 48057234596338056L;
+               rootsection.MagicNumber = NHAX_Import.MagicNumber;
                rootsection.PatientDirectoryOffset = 0;
                rootsection.UserOffset = 0;
                rootsection.MicsOffset = 0;
@@ -385,7 +385,7 @@ namespace NoahWebIntegration
                ExportUsedUsers(stream);
                // Nothing is written between the two reads, so this equals UserOffset.
                offset = writer.Position;
-               writer.WriteBlob(stream.ToArray(), 515, true);
+               writer.WriteBlob(stream.ToArray(), (uint)NHAxFileSections.USERSECTION, true);
            }        
            return offset;
        }
@@ -408,7 +408,7 @@ namespace NoahWebIntegration
            m_patientdirectorywriter=null;
                }
            
-            writer.WriteBlob(m_patientdirectory.ToArray(), 514, true);        
+            writer.WriteBlob(m_patientdirectory.ToArray(), (uint)NHAxFileSections.PATIENTDIRECTORY, true);        
            // The header is rewritten last so it carries the UserOffset and PatientDirectoryOffset
            // gathered above.
            WriteRootSection();

@@ -27,7 +27,7 @@ namespace NoahWebIntegration
         private readonly SortedList<string, int> cachedUsers = new SortedList<string, int>();
         private readonly System.Globalization.CultureInfo MyCultureInfo = new System.Globalization.CultureInfo("en-US");
         
-        private const Int64 MagicNumber = 0x00aabbccdd009988L;
+        internal const Int64 MagicNumber = 0x00aabbccdd009988L;
         internal RootxSection rootsection;
 
         public byte[] Data
