@@ -288,17 +288,17 @@ namespace NoahWebIntegration
             if (doc != null)
             {
                 string privatesectionname = string.Empty;
-                string datactypehttpnamespace = string.Empty;
+                string datatypehttpnamespace = string.Empty;
                 if (Utility.DatatypeCode2AllInfo.ContainsKey(datatypecode))
                 {
                     privatesectionname = Utility.DatatypeCode2AllInfo[datatypecode].privatedatasectionname;
-                    datactypehttpnamespace = Utility.DatatypeCode2AllInfo[datatypecode].httpnamespace;
+                    datatypehttpnamespace = Utility.DatatypeCode2AllInfo[datatypecode].httpnamespace;
                 }
                 if (!string.IsNullOrEmpty(privatesectionname))
                 {
                     //create name space manager
                     XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
-                    nsmgr.AddNamespace("noah", datactypehttpnamespace);
+                    nsmgr.AddNamespace("noah", datatypehttpnamespace);
 
                     //get node
                     XmlNode noahXmlNode = doc.SelectSingleNode(string.Format("/*/noah:{0}", privatesectionname), nsmgr);

@@ -217,10 +217,10 @@ namespace NoahWebIntegration
                    output.WriteEndElement();
                }
 
-               var moduleteupdata = m_DatabaseCallback.GetPatientModuleSetupData(patientid);
-               if (moduleteupdata != null)
+               var modulesetupdata = m_DatabaseCallback.GetPatientModuleSetupData(patientid);
+               if (modulesetupdata != null)
                {
-                   foreach (var data in moduleteupdata)
+                   foreach (var data in modulesetupdata)
                    {
                        output.WriteStartElement("PatientModuleSetupData");
                        output.WriteAttributeString("ModuleId",data.ModuleID.ToString());

@@ -535,12 +535,12 @@ namespace NoahWebIntegration
 
         }
 
-        NoahSystemCS_SharedLib.Noah4Action[] SnapshootOfActionsForSession = null;
-        private NoahSystemCS_SharedLib.Noah4Action GetActionIfWeAllreadyHaveIt(NoahSystemCS_SharedLib.Noah4Action action)
+        NoahSystemCS_SharedLib.Noah4Action[] SnapshotOfActionsForSession = null;
+        private NoahSystemCS_SharedLib.Noah4Action GetActionIfWeAlreadyHaveIt(NoahSystemCS_SharedLib.Noah4Action action)
         {
-            if (SnapshootOfActionsForSession != null)
+            if (SnapshotOfActionsForSession != null)
             {
-                foreach (NoahSystemCS_SharedLib.Noah4Action act in SnapshootOfActionsForSession)
+                foreach (NoahSystemCS_SharedLib.Noah4Action act in SnapshotOfActionsForSession)
                 {
                     bool found = true; // innocent until proven guilty
                     if (action.ModuleID != act.ModuleID) found = false;
@@ -770,7 +770,7 @@ namespace NoahWebIntegration
                     // Merge
                     case NativeImportOptions.Merge:
                         p = m_DatabaseCallback.GetNoah4Patient(idirectory.forcedid);
-                        p = SetIncommingValues(p, idirectory);
+                        p = SetIncomingValues(p, idirectory);
                         
                         p.ID = m_DatabaseCallback.PutNoah4Patient(p);
                         mergeUpdateNew = 2;
@@ -805,11 +805,11 @@ namespace NoahWebIntegration
                         w.CreateDate = getDate(session, "CreateDate", true);
                         w.PatientID = p.ID;
 
-                        NoahSystemCS_SharedLib.Noah4Session sesion = m_DatabaseCallback.GetPutNoah4Session(w);
+                        NoahSystemCS_SharedLib.Noah4Session storedSession = m_DatabaseCallback.GetPutNoah4Session(w);
                         
-                        if (sesion != null)
+                        if (storedSession != null)
                         {
-                            SnapshootOfActionsForSession = m_DatabaseCallback.GetNoah4ActionsForSession(sesion.ID);
+                            SnapshotOfActionsForSession = m_DatabaseCallback.GetNoah4ActionsForSession(storedSession.ID);
                             
                             try
                             {
@@ -844,9 +844,9 @@ namespace NoahWebIntegration
 
                                         a.IsArchived = false;
 
-                                        a.SessionID = sesion.ID;
+                                        a.SessionID = storedSession.ID;
 
-                                        NoahSystemCS_SharedLib.Noah4Action myAction =  GetActionIfWeAllreadyHaveIt(a);
+                                        NoahSystemCS_SharedLib.Noah4Action myAction =  GetActionIfWeAlreadyHaveIt(a);
                                         if (myAction == null)
                                         {
 
@@ -877,7 +877,7 @@ namespace NoahWebIntegration
                             }
                             finally
                             {
-                                 SnapshootOfActionsForSession = null;
+                                 SnapshotOfActionsForSession = null;
                             }
                         }
           
@@ -1016,7 +1016,7 @@ namespace NoahWebIntegration
             return iret;
         }
                 
-        private NoahSystemCS_SharedLib.Noah4Patient SetIncommingValues(NoahSystemCS_SharedLib.Noah4Patient noah4Patient, Noah4PatientDirectory iDirectory)
+        private NoahSystemCS_SharedLib.Noah4Patient SetIncomingValues(NoahSystemCS_SharedLib.Noah4Patient noah4Patient, Noah4PatientDirectory iDirectory)
         {
             NoahSystemCS_SharedLib.Noah4Patient  dbpatient = noah4Patient;
 

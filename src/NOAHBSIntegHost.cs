@@ -38,8 +38,8 @@ namespace NoahWebIntegration
         public event NOAHBSWeb.delCancelJob doCancelJob { add { _web.doCancelJob += value; } remove { _web.doCancelJob -= value; } }
         public event NOAHBSWeb.delResendJob doResendJob { add { _web.doResendJob += value; } remove { _web.doResendJob -= value; } }
         public event NOAHBSWeb.delStatusJob doStatusJob { add { _web.doStatusJob += value; } remove { _web.doStatusJob -= value; } }
-        public event NoahPatientRecordTransfer.NewPatientRecordReceived aPatientRecordReceived { add { _transfer.delPatientRecordRecived += value; } remove { _transfer.delPatientRecordRecived -= value; } }
-        public event NoahPatientRecordTransfer.NewPatientRecordTransfer aPatientRecordTranfered { add { _transfer.delPatientRecordTransfer += value; } remove { _transfer.delPatientRecordTransfer -= value; } }
+        public event NoahPatientRecordTransfer.NewPatientRecordReceived aPatientRecordReceived { add { _transfer.delPatientRecordReceived += value; } remove { _transfer.delPatientRecordReceived -= value; } }
+        public event NoahPatientRecordTransfer.NewPatientRecordTransfer aPatientRecordTransferred { add { _transfer.delPatientRecordTransfer += value; } remove { _transfer.delPatientRecordTransfer -= value; } }
 
         /// <summary>
         /// Starts both services on the addresses of the settings, or on their defaults.

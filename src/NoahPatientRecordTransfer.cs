@@ -11,7 +11,7 @@ namespace NoahWebIntegration
     public delegate byte[] NewPatientRecordTransfer(object obj, PatientRecordTransferArg e);
     public delegate int NewPatientRecordReceived(object obj, PatientRecordTransferArg e);
 
-    public event NewPatientRecordReceived delPatientRecordRecived;
+    public event NewPatientRecordReceived delPatientRecordReceived;
     public event NewPatientRecordTransfer delPatientRecordTransfer;
 
     /// <summary>
@@ -47,9 +47,9 @@ namespace NoahWebIntegration
       patientDataArg.BusinessSystemUserId = BusinessSystemUserId;
       patientDataArg.NoahLocation = NoahLocation;
       patientDataArg.patientData = patientData;
-      if (delPatientRecordRecived != null)
+      if (delPatientRecordReceived != null)
       {
-        return delPatientRecordRecived(new object(), patientDataArg);
+        return delPatientRecordReceived(new object(), patientDataArg);
       }
       return -1;
     }

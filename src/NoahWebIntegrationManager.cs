@@ -133,7 +133,7 @@ namespace NoahWebIntegration
             _NOAHBSIntegHost.doResendJob += NoahbsIntegHostOnDoResendJob;
             _NOAHBSIntegHost.doStatusJob += NoahbsIntegHostOnDoStatusJob;
             _NOAHBSIntegHost.aPatientRecordReceived += _NOAHBSIntegHost_aPatientRecordReceived;
-            _NOAHBSIntegHost.aPatientRecordTranfered += _NOAHBSIntegHost_aPatientRecordTranfered;
+            _NOAHBSIntegHost.aPatientRecordTransferred += _NOAHBSIntegHost_aPatientRecordTransferred;
 
             _NOAHBSIntegHost.Open(_ConfigurationSettings, _PatientRecordTransferSettings); 
                 
@@ -233,7 +233,7 @@ namespace NoahWebIntegration
                 int inboxError103 = 0;
                 int transmitError = 0;
                 int transTime;
-                NOAHBSIntegServerDBCore.WSIIFInboxLog[] inboxinboxlogs = null;
+                NOAHBSIntegServerDBCore.WSIIFInboxLog[] inboxlogs = null;
                 NOAHBSIntegServerDBCore.WSITransmitLog[] transmitlogs = null;
                 
                 bool EMailConsecurtiveSend = int.TryParse(_EmailConfigurationSettings.EMailConsecurtiveSend, out transTime);
@@ -246,9 +246,9 @@ namespace NoahWebIntegration
                     {
                         return;
                     }
-                    NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetUnhandledIfInboxlogs(out inboxinboxlogs);
-                    NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetUnhandledTranmitterlogs(out transmitlogs);
-                    foreach(NOAHBSIntegServerDBCore.WSIIFInboxLog iflog in inboxinboxlogs)
+                    NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetUnhandledIfInboxlogs(out inboxlogs);
+                    NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetUnhandledTransmitterlogs(out transmitlogs);
+                    foreach(NOAHBSIntegServerDBCore.WSIIFInboxLog iflog in inboxlogs)
                     {
                         if(iflog.ReturnCode != 0)
                         {
@@ -629,15 +629,15 @@ namespace NoahWebIntegration
             return BesQuery(businesssystemuser, data);
         }
 
-        private byte[] _NOAHBSIntegHost_aPatientRecordTranfered(object obj, PatientRecordTransferArg e)
+        private byte[] _NOAHBSIntegHost_aPatientRecordTransferred(object obj, PatientRecordTransferArg e)
         {
             string bespatid = e.BusinessSystemPatientId;
             if (log.IsDebugEnabled) {
-                log.DebugFormat("NoahWebIntegrationManager._NOAHBSIntegHost_aPatientRecordTranfered: bespid {0}", bespatid);
+                log.DebugFormat("NoahWebIntegrationManager._NOAHBSIntegHost_aPatientRecordTransferred: bespid {0}", bespatid);
             }
             if (!IsValidLicense){
                 if (_log.IsDebugEnabled){
-                    _log.DebugFormat("NoahWebIntegrationManager._NOAHBSIntegHost_aPatientRecordTranfered: License is invalid");
+                    _log.DebugFormat("NoahWebIntegrationManager._NOAHBSIntegHost_aPatientRecordTransferred: License is invalid");
                 }
                 throw new Exception("WSI License is invalid");
             }
@@ -2471,14 +2471,14 @@ namespace NoahWebIntegration
         {
             if (node != null && !string.IsNullOrWhiteSpace(node.InnerText))
             {
-                var foramts = new[] { "yyyyMMddTHH:mm:ss", "yyyyMMdd", "dd.MM.yy", "yyyyMMddTHH:mm:ss:fff", "yyyy-MM-ddTHH:mm:ss" };
+                var formats = new[] { "yyyyMMddTHH:mm:ss", "yyyyMMdd", "dd.MM.yy", "yyyyMMddTHH:mm:ss:fff", "yyyy-MM-ddTHH:mm:ss" };
 
                 DateTime value;
-                if (!DateTime.TryParseExact(node.InnerText, foramts, MyCultureInfo, System.Globalization.DateTimeStyles.None, out value))
+                if (!DateTime.TryParseExact(node.InnerText, formats, MyCultureInfo, System.Globalization.DateTimeStyles.None, out value))
                 {
-                    if (!DateTime.TryParseExact(node.InnerText, foramts, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out value))
+                    if (!DateTime.TryParseExact(node.InnerText, formats, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out value))
                     {
-                        value = DateTime.ParseExact(node.InnerText, foramts, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
+                        value = DateTime.ParseExact(node.InnerText, formats, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None);
                     }
                 }
                 return value;
@@ -2636,7 +2636,7 @@ namespace NoahWebIntegration
                 {
                     foreach (var key in JobList)
                     {
-                        var items =  NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetTransmitQueueItemsBtTag(key.Key);
+                        var items =  NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetTransmitQueueItemsByTag(key.Key);
                         status.Add(new NoahWebIntegration.JobStatus{ jobid = key.Key, pending = key.Value.Status, queued = items.Length});
                     }
                     var queues = NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetTransmitQueueItemsTags();
@@ -2644,14 +2644,14 @@ namespace NoahWebIntegration
                     {
                         if (!JobList.ContainsKey(q))
                         {
-                            var items = NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetTransmitQueueItemsBtTag(q);
+                            var items = NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetTransmitQueueItemsByTag(q);
                             status.Add(new NoahWebIntegration.JobStatus { jobid = q, pending = 0, queued = items.Length });
                         }
                     }
                 }
                 else
                 {
-                    var items = NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetTransmitQueueItemsBtTag(jobid);
+                    var items = NOAHBSIntegServerDBCore.NoahBSIntegServerDblayer.GetTransmitQueueItemsByTag(jobid);
                     if (JobList.ContainsKey(jobid))
                     {
                         status.Add(new NoahWebIntegration.JobStatus { jobid = jobid, pending = JobList[jobid].Status, queued = items.Length });

@@ -324,7 +324,7 @@ CREATE TABLE IF NOT EXISTS TransmitLog (ID INTEGER PRIMARY KEY AUTOINCREMENT, Lo
             return ReadQueue("Failed = 0");
         }
 
-        public static WSITransmitQueueItem[] GetTransmitQueueItemsBtTag(string tag)
+        public static WSITransmitQueueItem[] GetTransmitQueueItemsByTag(string tag)
         {
             return ReadQueue("Tag = @p0", tag);
         }
@@ -360,7 +360,7 @@ CREATE TABLE IF NOT EXISTS TransmitLog (ID INTEGER PRIMARY KEY AUTOINCREMENT, Lo
             Execute("INSERT INTO TransmitLog (LogTime, LogType, Message) VALUES (@p0, @p1, @p2)", DateTime.Now, logType, message);
         }
 
-        public static void GetUnhandledTranmitterlogs(out WSITransmitLog[] logs)
+        public static void GetUnhandledTransmitterlogs(out WSITransmitLog[] logs)
         {
             logs = Query(r => new WSITransmitLog { ID = r.GetInt32(0), LogType = Text(r, 1), Message = Text(r, 2) },
                 "SELECT ID, LogType, Message FROM TransmitLog WHERE EmailHandled = 0 ORDER BY ID").ToArray();

@@ -89,7 +89,7 @@ namespace NoahWebIntegration.Tests
             WSIIFInboxLog[] inboxLogs;
             WSITransmitLog[] transmitLogs;
             NoahBSIntegServerDblayer.GetUnhandledIfInboxlogs(out inboxLogs);
-            NoahBSIntegServerDblayer.GetUnhandledTranmitterlogs(out transmitLogs);
+            NoahBSIntegServerDblayer.GetUnhandledTransmitterlogs(out transmitLogs);
             Assert.Contains(inboxLogs, l => l.ID == inboxLog && l.ReturnCode == 100);
             WSITransmitLog transmitLog = transmitLogs.Last(l => l.Message == "failed. Sending error email");
             Assert.Equal("Error", transmitLog.LogType);
@@ -97,7 +97,7 @@ namespace NoahWebIntegration.Tests
             NoahBSIntegServerDblayer.SetEmailHandledFlagIfInbox(inboxLog);
             NoahBSIntegServerDblayer.SetEmailHandledFlagTransmitLog(transmitLog.ID);
             NoahBSIntegServerDblayer.GetUnhandledIfInboxlogs(out inboxLogs);
-            NoahBSIntegServerDblayer.GetUnhandledTranmitterlogs(out transmitLogs);
+            NoahBSIntegServerDblayer.GetUnhandledTransmitterlogs(out transmitLogs);
             Assert.DoesNotContain(inboxLogs, l => l.ID == inboxLog);
             Assert.DoesNotContain(transmitLogs, l => l.ID == transmitLog.ID);
         }
