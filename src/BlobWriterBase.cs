@@ -91,21 +91,21 @@ namespace NoahWebIntegration
                 if (compressed)
                 {
                     //save original length for decompression
-                    int iFilesize = data.Length;
+                    int iOrigLength = data.Length;
                     data = Compression.Compress(data);
                     //write flag for compressed data
                     type = type | 0x80000000;
                     //write data with header & original length 
-                    int iFilesize2 = data.Length + 4 + 4 + 4;
-                    m_wrt.Write(iFilesize2);
+                    int iLength = data.Length + 4 + 4 + 4;
+                    m_wrt.Write(iLength);
                     m_wrt.Write(type);
-                    m_wrt.Write(iFilesize);
+                    m_wrt.Write(iOrigLength);
                 }
                 else
                 {
                     //write data with header only
-                    int iFilesize2 = data.Length + 4 + 4;
-                    m_wrt.Write(iFilesize2);
+                    int iLength = data.Length + 4 + 4;
+                    m_wrt.Write(iLength);
                     m_wrt.Write(type);
                 }
                 m_wrt.Write(data);

@@ -353,13 +353,13 @@ namespace NoahWebIntegration
        public byte[] ExportPatient(Int32 patientid)
        {    
            long offset = 0;
-           byte[] anytype = null;
+           byte[] record = null;
            try
            {
                using (MemoryStream stream = new MemoryStream())
                {
                    ExportPatient(patientid, stream, offset);
-                   anytype = stream.ToArray();
+                   record = stream.ToArray();
                }
            }
            catch (Exception ex)
@@ -368,7 +368,7 @@ namespace NoahWebIntegration
                throw;
            }
            
-           return anytype;
+           return record;
        }
 
        /// <summary>

@@ -69,10 +69,10 @@ namespace NoahWebIntegration
             MemoryStream ms = new MemoryStream(doc);
             xmlDoc.Load(ms);
 
-            XmlNodeList nodeList2 = xmlDoc.SelectNodes("Users/User");
-            if (nodeList2 != null)
+            XmlNodeList nodeList = xmlDoc.SelectNodes("Users/User");
+            if (nodeList != null)
             {
-                foreach (XmlNode node in nodeList2)
+                foreach (XmlNode node in nodeList)
                 {
                     string s = getElementData(node, "Initials");
 

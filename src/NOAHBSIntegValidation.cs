@@ -62,9 +62,9 @@ namespace NoahWebIntegration
             XmlNode node = innerNode.SelectSingleNode("//pt:Patients", nameSpace);
             if (node != null)
             {
-              foreach (XmlNode xmlNode2 in node.SelectNodes("//pt:Patient", nameSpace))
+              foreach (XmlNode patientNode in node.SelectNodes("//pt:Patient", nameSpace))
               {
-                string backEndSystemPatientId = GetElementData(xmlNode2, "pt:BackEndSystemPatientId", nameSpace);
+                string backEndSystemPatientId = GetElementData(patientNode, "pt:BackEndSystemPatientId", nameSpace);
                 if (backEndSystemPatientId == string.Empty)
                   return false;
                 if (backEndSystemPatientId.Length > 4)

@@ -1315,10 +1315,10 @@ namespace NoahWebIntegration
                     m_DatabaseCallback.HIPAALogAddRec(hipaaRec);
                 }
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
                 if (_log.IsDebugEnabled) {
-                    _log.DebugFormat("NoahWebIntegrationManager.PatientDataImport: " + e1);
+                    _log.DebugFormat("NoahWebIntegrationManager.PatientDataImport: " + ex);
                 }
                 throw;
             }
@@ -1344,18 +1344,18 @@ namespace NoahWebIntegration
                 _noahVersionBuild = buildPart;
                 _noahVersionPrivate = revisionPart;
             }
-            catch (Exception e1)
+            catch (Exception ex)
             {
-                _log.ErrorFormat("NoahWebIntegrationManager.HIPAALogInit: Failed to read Noah version, Exception {0}",e1);
+                _log.ErrorFormat("NoahWebIntegrationManager.HIPAALogInit: Failed to read Noah version, Exception {0}",ex);
             }
 
             try
             {
                 ComputerName = System.Environment.MachineName;
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                _log.ErrorFormat("NoahWebIntegrationManager.HIPAALogInit: Failed to read machine name, Exception {0}",e2);
+                _log.ErrorFormat("NoahWebIntegrationManager.HIPAALogInit: Failed to read machine name, Exception {0}",ex);
             }
 
 
@@ -1400,11 +1400,11 @@ namespace NoahWebIntegration
                             if (patientActions.Actions != null)
                             {
                                 noah4WSIPatientActions.Noah4Actions = new Noah4Action[patientActions.Actions.Count];
-                                int index2 = 0;
+                                int actionIndex = 0;
                                 foreach (Noah4Action action in patientActions.Actions)
                                 {
-                                    noah4WSIPatientActions.Noah4Actions[index2] = action;
-                                    index2++;
+                                    noah4WSIPatientActions.Noah4Actions[actionIndex] = action;
+                                    actionIndex++;
                                 }
                             }
                         }
@@ -1463,7 +1463,7 @@ namespace NoahWebIntegration
             return _NOAHBSIntegHost.IsResolveNeeded();
         }
 
-        private bool AllPatientIDsContainsBestPID(int[] patientIDs)
+        private bool AllPatientIDsContainsBespid(int[] patientIDs)
         {
             foreach (int patientId in patientIDs)
             {
@@ -1525,16 +1525,16 @@ namespace NoahWebIntegration
                     
                     if (patientIds.Length == 1)
                     {
-                        Noah4Patient patient1 = m_DatabaseCallback.GetNoah4Patient(patientIds[0]);
-                        ImportPatientType ret_1 = CheckBespidForSelectedPatient(patient1.BackEndSystemPatientId);
-                        if (ret_1 != ImportPatientType.Insert)
+                        Noah4Patient selectedPatient = m_DatabaseCallback.GetNoah4Patient(patientIds[0]);
+                        ImportPatientType selectedPatientType = CheckBespidForSelectedPatient(selectedPatient.BackEndSystemPatientId);
+                        if (selectedPatientType != ImportPatientType.Insert)
                         {
                             if (_ImportConfigurationSettings != null && _ImportConfigurationSettings.ImportAt100)
                             {
                                 if (log.IsDebugEnabled) {
                                     log.DebugFormat("NoahWebIntegrationManager.GetImportPatientType: ImportConfiguration and ImportAt100 is set. No of Patients 1");
                                 }
-                                if (CheckMatch(noah4Patient, patient1) == ImportPatientType.Update)
+                                if (CheckMatch(noah4Patient, selectedPatient) == ImportPatientType.Update)
                                 {
                                     if (log.IsDebugEnabled) {
                                         log.DebugFormat("NoahWebIntegrationManager.GetImportPatientType: Mathing existing on many fields. UpdateIncludingBespid");
@@ -1554,7 +1554,7 @@ namespace NoahWebIntegration
                     }
                     else
                     {
-                        if (AllPatientIDsContainsBestPID(patientsids))
+                        if (AllPatientIDsContainsBespid(patientsids))
                         {
                             if (log.IsDebugEnabled) {
                                 log.DebugFormat("NoahWebIntegrationManager.GetImportPatientType: All patients in DB has BespID without Noah in it. No of Patients {0} Insert", patientIds.Length);
@@ -1791,7 +1791,7 @@ namespace NoahWebIntegration
                                     break;
                                 case "BackEndSystemPatientId":
                                     patientSessionActionses[patientlistindex].Patient.BackEndSystemPatientId = reader.ReadString();
-                                    patientSessionActionses[patientlistindex].Bestpid = patientSessionActionses[patientlistindex].Patient.BackEndSystemPatientId;
+                                    patientSessionActionses[patientlistindex].Bespid = patientSessionActionses[patientlistindex].Patient.BackEndSystemPatientId;
                                     break;
                                 case "Actions":
                                     patientSessionActionses[patientlistindex].Session = new Noah4Session();
@@ -2137,11 +2137,11 @@ namespace NoahWebIntegration
                                 {
                                     foreach (var actionId in pendingexport.ActionIDs)
                                     {
-                                        string pname, pglast;
+                                        string pname, plast;
                                         string pmid;
                                         string ppno;
 
-                                        var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, pendingexport.PatientID, new[] { actionId }, pendingexport.NoahSiteID, pendingexport.NoahUserID, pendingexport.BusinessSystemUserID, pendingexport.customwebdata, out pname, out pglast, out pmid, out ppno);
+                                        var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, pendingexport.PatientID, new[] { actionId }, pendingexport.NoahSiteID, pendingexport.NoahUserID, pendingexport.BusinessSystemUserID, pendingexport.customwebdata, out pname, out plast, out pmid, out ppno);
                                         if (blob != null)
                                         {
                                             m_DatabaseCallback.HIPAALogAddRec(new HIPAALogRec()
@@ -2149,7 +2149,7 @@ namespace NoahWebIntegration
                                                 UserInitials = "WSI_System",
                                                 ComputerName = pendingexport.NoahSiteID,
                                                 PatientFirstName = pname,
-                                                PatientLastName = pglast,
+                                                PatientLastName = plast,
                                                 PatientNo = pendingexport.PatientID,
                                                 ActivityType = HIPAAActivityType.HIPAA_ACTIVITY_TYPE_WSI,
                                                 ActivityInf = HIPAAActivityInf.NHAX_ACTION_EXPORT,
@@ -2364,11 +2364,11 @@ namespace NoahWebIntegration
                 RemoveExportPatientActionsPost(PatientID, ActionIDs);
                 foreach (var actionId in ActionIDs)
                 {
-                    string pname, pglast;
+                    string pname, plast;
                     string pmid;
                     string ppno;
 
-                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, PatientID, new[] { actionId }, noahsiteid, NoahUserID, BusinessSystemUserID, null, out pname, out pglast, out pmid, out ppno, true);
+                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, PatientID, new[] { actionId }, noahsiteid, NoahUserID, BusinessSystemUserID, null, out pname, out plast, out pmid, out ppno, true);
                     if (blob != null)
                     {
                         m_DatabaseCallback.HIPAALogAddRec(new HIPAALogRec()
@@ -2376,7 +2376,7 @@ namespace NoahWebIntegration
                             UserInitials = "WSI_System",
                             ComputerName = noahsiteid,
                             PatientFirstName = pname,
-                            PatientLastName = pglast,
+                            PatientLastName = plast,
                             PatientNo = PatientID,
                             ActivityType = HIPAAActivityType.HIPAA_ACTIVITY_TYPE_WSI,
                             ActivityInf = HIPAAActivityInf.NHAX_ACTION_EXPORT,
@@ -2422,11 +2422,11 @@ namespace NoahWebIntegration
             {
                 foreach (var actionId in ActionIDs)
                 {
-                    string pname, pglast;
+                    string pname, plast;
                     string pmid;
                     string ppno;
 
-                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, PatientID, new[] { actionId },noahsiteid, NoahUserID, BusinessSystemUserID, customwebdata, out pname, out pglast, out pmid, out ppno);
+                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, PatientID, new[] { actionId },noahsiteid, NoahUserID, BusinessSystemUserID, customwebdata, out pname, out plast, out pmid, out ppno);
                     if (blob != null)
                     {
 
@@ -2435,7 +2435,7 @@ namespace NoahWebIntegration
                             UserInitials = "WSI_System",
                             ComputerName = noahsiteid,
                             PatientFirstName = pname,
-                            PatientLastName = pglast,
+                            PatientLastName = plast,
                             PatientNo = PatientID,
                             ActivityType = HIPAAActivityType.HIPAA_ACTIVITY_TYPE_WSI,
                             ActivityInf = HIPAAActivityInf.NHAX_ACTION_EXPORT,
@@ -2714,10 +2714,10 @@ namespace NoahWebIntegration
                                 try
                                 {
                                     SetJobStatus(jobid, --exports);
-                                    string pname, pglast;
+                                    string pname, plast;
                                     string pmid;
                                     string ppno;
-                                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, patient.Key, actions, NoahSiteID, "", businesssystemuserid, null, out pname, out pglast, out pmid, out ppno, useWSIConformanceLevel:BesQueryWSIConformanceLevel);
+                                    var blob = ExportXmlCreator.CreateExportXml(m_DatabaseCallback, patient.Key, actions, NoahSiteID, "", businesssystemuserid, null, out pname, out plast, out pmid, out ppno, useWSIConformanceLevel:BesQueryWSIConformanceLevel);
                                     while (transmitter.GetQueueLoad() > 10)
                                     {
                                         if (_log.IsDebugEnabled)
@@ -2735,7 +2735,7 @@ namespace NoahWebIntegration
                                         UserInitials = "WSI_System",
                                         ComputerName = NoahSiteID,
                                         PatientFirstName = pname,
-                                        PatientLastName = pglast,
+                                        PatientLastName = plast,
                                         PatientNo = patient.Key,
                                         ActivityType = HIPAAActivityType.HIPAA_ACTIVITY_TYPE_WSI,
                                         ActivityInf = HIPAAActivityInf.NHAX_ACTION_EXPORT,
@@ -2823,12 +2823,12 @@ namespace NoahWebIntegration
                     return false;
                 }
                 eMailRecips = new string[_EmailConfigurationSettings.Emails.Length];
-                int actionListIndex = 0;
+                int emailIndex = 0;
 
                 foreach (string email in _EmailConfigurationSettings.Emails)
                 {
-                    eMailRecips[actionListIndex] = email;
-                    actionListIndex++;
+                    eMailRecips[emailIndex] = email;
+                    emailIndex++;
                 }
                 eMailSender = _EmailConfigurationSettings.EMailSender;
             }

@@ -24,8 +24,8 @@ namespace NoahWebIntegration
         public Noah4Session Session { get; set; }
 
         /// <summary>
-        /// To hold the bestpid
+        /// To hold the bespid
         /// </summary>
-        public string Bestpid { get; set; }
+        public string Bespid { get; set; }
     }
 }
