@@ -12,13 +12,7 @@ using CoreHelper;
 
 namespace NoahWebIntegration
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Xml;
-    using System.Xml.Schema;
     using NoahSystemCS_SharedLib;
-    using System.IO;
-    using Microsoft.Win32;
 
     // Deal with limited things such as mapping data type code to blob names
     public class Utility
